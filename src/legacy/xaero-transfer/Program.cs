@@ -1,0 +1,11 @@
+using System; using System.Windows.Forms;
+
+namespace ObdaZo {
+  internal static class Program {
+    [STAThread] private static void Main() {
+      Application.EnableVisualStyles();
+      Application.SetCompatibleTextRenderingDefault(false);
+      Application.Run(new MainWindow());
+    }
+  }
+}
