@@ -14,12 +14,11 @@ public sealed class MigrationTests : IDisposable
         if (Directory.Exists(root)) Directory.Delete(root, true);
     }
 
-    string Write(string relative, string text)
+    void Write(string relative, string text)
     {
         string path = Path.Combine(root, relative);
         Directory.CreateDirectory(Path.GetDirectoryName(path));
         File.WriteAllText(path, text);
-        return path;
     }
 
     string Read(string relative)
