@@ -33,9 +33,8 @@ public static class Migration
 
         string root = Normalize(selected);
         string[] children = { "minecraft", ".minecraft" };
-        for (int index = 0; index < children.Length; index++)
+        foreach (string child in children)
         {
-            string child = children[index];
             if (Directory.Exists(Path.Combine(root, child))) return Normalize(Path.Combine(root, child));
         }
 
@@ -106,18 +105,15 @@ public static class Migration
     static void ScanDirectory(string root, List<string> files)
     {
         CheckEntry(root);
-        string[] fileNames = Directory.GetFiles(root);
-        for (int index = 0; index < fileNames.Length; index++)
+        foreach (string file in Directory.GetFiles(root))
         {
-            string file = fileNames[index];
             CheckEntry(file);
             files.Add(file);
         }
 
-        string[] dirNames = Directory.GetDirectories(root);
-        for (int index = 0; index < dirNames.Length; index++)
+        foreach (string directory in Directory.GetDirectories(root))
         {
-            ScanDirectory(dirNames[index], files);
+            ScanDirectory(directory, files);
         }
     }
 
@@ -143,10 +139,8 @@ public static class Migration
     {
         CheckEntry(source);
         Directory.CreateDirectory(target);
-        string[] fileNames = Directory.GetFiles(source);
-        for (int index = 0; index < fileNames.Length; index++)
+        foreach (string file in Directory.GetFiles(source))
         {
-            string file = fileNames[index];
             CheckEntry(file);
             string destination = Path.Combine(target, Path.GetFileName(file));
             byte[] first;
@@ -169,10 +163,8 @@ public static class Migration
             if (progress != null) progress("Копирование карты и меток…");
         }
 
-        string[] dirNames = Directory.GetDirectories(source);
-        for (int index = 0; index < dirNames.Length; index++)
+        foreach (string directory in Directory.GetDirectories(source))
         {
-            string directory = dirNames[index];
             CopyDirectory(directory, Path.Combine(target, Path.GetFileName(directory)), progress);
         }
     }
@@ -220,18 +212,18 @@ public static class Migration
     {
         List<string> paths = new List<string>();
         string[] directories = { "quickskin/uploads", "quickskin_cache" };
-        for (int index = 0; index < directories.Length; index++)
+        foreach (string directory in directories)
         {
-            string root = Path.Combine(game, directories[index]);
+            string root = Path.Combine(game, directory);
             if (File.Exists(root)) throw new IOException("Каталог Quick Skin является файлом: " + root);
             if (!Directory.Exists(root)) continue;
             CheckDirectoryChain(root);
             foreach (string file in Scan(root)) paths.Add(file.Substring(game.Length + 1));
         }
         string[] names = { "quickskin-client.json", "quickskin_preferences.json", "skin-preferences.json" };
-        for (int index = 0; index < names.Length; index++)
+        foreach (string name in names)
         {
-            string file = Path.Combine(game, "config", names[index]);
+            string file = Path.Combine(game, "config", name);
             if (Directory.Exists(file)) throw new IOException("Файл настроек Quick Skin является папкой: " + file);
             if (File.Exists(file))
             {
@@ -443,9 +435,8 @@ public sealed class DropArea : System.Windows.Forms.Panel
         Controls.Add(title);
 
         System.Windows.Forms.Control[] surfaces = { this, title, hint, pathLabel };
-        for (int index = 0; index < surfaces.Length; index++)
+        foreach (System.Windows.Forms.Control surface in surfaces)
         {
-            System.Windows.Forms.Control surface = surfaces[index];
             surface.AllowDrop = true;
             surface.Click += Choose;
             surface.DragEnter += EnterDrop;
