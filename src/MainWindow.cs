@@ -109,7 +109,7 @@ namespace ObdaZo {
               return;
             }
           } catch (InvalidOperationException) {
-          } catch (System.ComponentModel.Win32Exception) {
+          } catch (Win32Exception) {
           }
         }
       }
